@@ -518,16 +518,7 @@ namespace DSP.ShieldPlanner {
             }
 
             Log.LogInfo($"[ShieldPlanner] {(place ? "代拍" : asBlueprint ? "蓝图" : "计划")}：{(place ? "计算并放置" : asBlueprint ? "计算并生成粘贴蓝图" : "计算计划")}…");
-            var opts = new PlannerOptions {
-                FullShield = PluginConfig.FullShield.Value,
-                AlphaDeg = PluginConfig.AlphaAuto.Value ? (double?)null : PluginConfig.AlphaDeg.Value,
-                BlockVeins = PluginConfig.BlockVeins.Value,
-                VeinInflateDeg = PluginConfig.VeinInflateDeg.Value,
-                GridDeg = PluginConfig.GridDeg.Value,
-                BlockInflateDeg = PluginConfig.BlockInflateDeg.Value,
-                DarkFogMode = PluginConfig.DarkFogMode.Value,
-                DarkFogAggroMarginM = PluginConfig.DarkFogAggroMarginM.Value
-            };
+            var opts = CurrentPlannerOptions();
             // No task state has been set yet, so returning here leaves nothing to roll back.
             PlanSnapshot snap = ShieldPlannerRunner.Snapshot(opts);
             if (snap == null) {
@@ -562,6 +553,20 @@ namespace DSP.ShieldPlanner {
             ShieldPlannerUI.SetBusy(true);
             ShieldPlannerUI.ShowBanner(place ? "ShieldPlanner 求解中…（完成自动放置）" : asBlueprint ? "ShieldPlanner 求解中…（完成后打开蓝图粘贴）" : "ShieldPlanner 求解中…（仅计算，不放置）", 5f, BannerTag.Solving);
             Log.LogInfo("[ShieldPlanner] 后台计算中…（游戏不卡，完成后自动落地；求解中触发键已禁用）");
+        }
+
+        /// <summary>按当前配置生成规划选项（求解与诊断导出共用）。</summary>
+        internal static PlannerOptions CurrentPlannerOptions() {
+            return new PlannerOptions {
+                FullShield = PluginConfig.FullShield.Value,
+                AlphaDeg = PluginConfig.AlphaAuto.Value ? (double?)null : PluginConfig.AlphaDeg.Value,
+                BlockVeins = PluginConfig.BlockVeins.Value,
+                VeinInflateDeg = PluginConfig.VeinInflateDeg.Value,
+                GridDeg = PluginConfig.GridDeg.Value,
+                BlockInflateDeg = PluginConfig.BlockInflateDeg.Value,
+                DarkFogMode = PluginConfig.DarkFogMode.Value,
+                DarkFogAggroMarginM = PluginConfig.DarkFogAggroMarginM.Value
+            };
         }
 
         private void LandResult() {

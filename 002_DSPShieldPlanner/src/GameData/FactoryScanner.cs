@@ -204,8 +204,8 @@ namespace DSP.ShieldPlanner.GameData
                                                     float aggroMarginM = 8f)
         {
             DarkFogScanResult res = new DarkFogScanResult();
-            // Off returns an empty result. Every other mode records base cores and craters.
-            if (mode == DarkFogAvoidMode.Off) return res;
+            // Ignore returns an empty result. Every other mode records base cores and craters.
+            if (mode == DarkFogAvoidMode.Ignore) return res;
             // The margin is clamped to 0..40 m. It is added only to aggro zones: base sensors and
             // turrets.
             float margin = Mathf.Clamp(aggroMarginM, 0f, 40f);

@@ -70,9 +70,9 @@ namespace DSP.ShieldPlanner.UI
             checkTransform.sizeDelta = new Vector2(BoxSize - 2 * CheckInset, BoxSize - 2 * CheckInset);
 
             cb.labelText = UIUtil.AddText(BoxSize + LabelGap, 0f, cb.rectTrans,
-                text: "",
+                label: "",
                 fontSize: fontSize,
-                width: 0f,
+                maxWidth: 0f,
                 height: RowHeight,
                 alignment: TextAnchor.MiddleLeft);
             cb.labelText.color = TextColor;

@@ -58,7 +58,7 @@ namespace DSP.ShieldPlanner.UI
             bool wholeNumbers = false,
             string suffix = "",
             float valueWidth = 90f,
-            Text linkedLabel = null)
+            Text labelObj = null)
         {
             var newObject = Instantiate(_baseObject);
             newObject.name = "sp-slider";
@@ -78,7 +78,7 @@ namespace DSP.ShieldPlanner.UI
             slider.slider.onValueChanged.AddListener(_ => slider.UpdateLabel());
             slider.labelFormat = format;
             slider.suffix = suffix;
-            slider._linkedLabel = linkedLabel;
+            slider._linkedLabel = labelObj;
 
             // The cloned handle has its own text child. It is blanked and hidden because valueText
             // shows the value instead.
@@ -96,9 +96,9 @@ namespace DSP.ShieldPlanner.UI
             // Placed 10 px right of the track, so a width of 280 puts the text at x = 290.
             // Overflow lets strings wider than valueWidth extend past it.
             slider.valueText = UIUtil.AddText(rect.sizeDelta.x + 10f, -4f, rect,
-                text: "",
+                label: "",
                 fontSize: 15,
-                width: valueWidth,
+                maxWidth: valueWidth,
                 height: 28f,
                 alignment: TextAnchor.MiddleRight);
             slider.valueText.horizontalOverflow = HorizontalWrapMode.Overflow;

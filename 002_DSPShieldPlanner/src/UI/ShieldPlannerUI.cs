@@ -1,10 +1,5 @@
-using DSP.ShieldPlanner.Dyson;
 using DSP.ShieldPlanner.GameData;
-using DSP.ShieldPlanner.PreviewModels;
-using DSP.ShieldPlanner.Solver.Models;
-using DSP.ShieldPlanner.Stellar;
 using HarmonyLib;
-using NGPT;
 using System;
 using System.IO;
 using UnityEngine;

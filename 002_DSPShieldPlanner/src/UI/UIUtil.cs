@@ -54,7 +54,7 @@ public static class UIUtil
     }
 
     // 归一化 RectTransform：anchor 顶左、pivot 左上，anchoredPosition 用标准 UI 坐标（原点左上+y 向下）
-    public static RectTransform NormalizeTopLeft(Component cmp, float left, float top, Transform parent = null)
+    public static RectTransform NormalizeTopLeft(this Component cmp, float left, float top, Transform parent = null)
     {
         var rect = cmp.transform as RectTransform;
         if (rect == null)
