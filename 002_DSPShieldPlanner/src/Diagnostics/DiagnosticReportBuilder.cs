@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -100,7 +101,7 @@ namespace DSP.ShieldPlanner.Diagnostics
         }
 
         /// <summary>
-        /// 完整包大小预估（KB），每帧调用，只读计数：快照里每个方向 gzip 后约 28 字节，报告约 4 KB。
+        /// 完整包大小预估（KB），每帧调用，只读计数：快照里每个方向 gzip 后约 16 字节，报告约 3 KB。
         /// </summary>
         public static int EstimateFullBundleKB(PlanetData planet)
         {
@@ -111,7 +112,7 @@ namespace DSP.ShieldPlanner.Diagnostics
             }
             long dirs = factory.entityCursor + factory.prebuildCursor + factory.veinCursor + factory.enemyCursor
                 + (factory.planetATField?.physicsMeshVertsOriginal?.Length ?? 0);
-            return (int)(4 + dirs * 28 / 1024);
+            return (int)(3 + dirs * 16 / 1024);
         }
 
         private static FieldReading Read(PlanetATField field, ref double lastFill, ref int lastCount)
@@ -157,6 +158,17 @@ namespace DSP.ShieldPlanner.Diagnostics
                 sb.AppendLine($"- 工厂：实体游标 {f.entityCursor}，预建造游标 {f.prebuildCursor}，矿脉 {f.veinCursor - 1}，黑雾单位 {f.enemyCursor - 1}，遗迹 {f.ruinCursor - 1}，已加载 {planet.factoryLoaded}");
             }
             sb.AppendLine($"- 场：_K {ShieldInfo.GetK(field):F2}，网格顶点 {field?.physicsMeshVertsOriginal?.Length ?? 0}");
+            sb.AppendLine($"- 运行环境：{System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription}，{Environment.OSVersion}");
+            if (f != null)
+            {
+                // 与求解快照同一套扫描（只读），便于核对禁点来源
+                DarkFogScanResult df = FactoryScanner.ScanDarkFog(f, PluginConfig.DarkFogMode.Value, PluginConfig.DarkFogAggroMarginM.Value);
+                sb.AppendLine();
+                sb.AppendLine("## 星球扫描");
+                sb.AppendLine();
+                sb.AppendLine($"- 建筑（不含盾）{FactoryScanner.ScanBuildings(f, 1, new System.Collections.Generic.HashSet<int> { ShieldPlannerRunner.ShieldProtoId }).Count}，矿脉 {FactoryScanner.ScanVeins(f).Count}，已有/预建护盾 {FactoryScanner.ScanExistingShields(f, ShieldPlannerRunner.ShieldProtoId).Count}");
+                sb.AppendLine($"- 黑雾（{PluginConfig.DarkFogMode.Value}）：活跃基地 {df.ActiveBases}，地热坑 {df.Craters}，地面建筑 {df.Buildings}，警戒/射程圈 {df.AggroZones}，避让区 {df.Zones.Count}，最大半径 {df.MaxRadiusM:F1}m");
+            }
             sb.AppendLine();
             sb.AppendLine("## 实测状态");
             sb.AppendLine();
@@ -172,6 +184,9 @@ namespace DSP.ShieldPlanner.Diagnostics
             sb.AppendLine($"| 避开矿脉 / 缓冲 | {PluginConfig.BlockVeins.Value} / {PluginConfig.VeinInflateDeg.Value:F1}° |");
             sb.AppendLine($"| 候选网格 | {PluginConfig.GridDeg.Value:F1}° |");
             sb.AppendLine($"| 黑雾避让 / 余量 | {PluginConfig.DarkFogMode.Value} / {PluginConfig.DarkFogAggroMarginM.Value:F0}m |");
+            sb.AppendLine($"| 热键 计划/代拍/蓝图/诊断 | {string.Join(" / ", new[] { PluginConfig.HotkeyPlan, PluginConfig.HotkeyPlace, PluginConfig.HotkeyBlueprint, PluginConfig.HotkeyDiagnostic }.Select(k => k.Value.MainKey == KeyCode.None ? "未绑定" : k.Value.ToString()))} |");
+            sb.AppendLine();
+            sb.AppendLine(DSP.ShieldPlanner.UI.ShieldPlannerUI.StatusText);
             sb.AppendLine();
             sb.AppendLine("## 最近一次求解");
             sb.AppendLine();
@@ -191,9 +206,13 @@ namespace DSP.ShieldPlanner.Diagnostics
                 if (full)
                 {
                     AppendDirs(sb, "已有护盾", s.ExistingDirs);
-                    AppendDirs(sb, "新增护盾", s.NewDirs.ToArray());
                 }
+                AppendDirs(sb, "新增护盾", s.NewDirs.ToArray());
             }
+            sb.AppendLine();
+            sb.AppendLine("## 问题描述");
+            sb.AppendLine();
+            sb.AppendLine("（请在此描述遇到的问题、预期结果与复现步骤）");
             if (full)
             {
                 sb.AppendLine();
