@@ -48,6 +48,7 @@ public class GameMain
     {
         instance = new GameMain();
         data = new GameData(desc);
+        GameSave.savedGame = desc;
         DSPGame.IsMenuDemo = false;
         isEnded = false;
         isLoading = false;
@@ -76,11 +77,14 @@ public static class DSPGame
 
 public static class GameSave
 {
+    /// <summary>The world the stand-in's save holds: the last game started.</summary>
+    internal static GameDesc savedGame;
+
     /// <summary>Loads a save: the running session ends and the saved world, built anew, begins.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool LoadCurrentGame(string saveName)
     {
-        GameDesc desc = GameMain.data?.gameDesc ?? new GameDesc();
+        GameDesc desc = savedGame ?? new GameDesc();
         GameMain.isLoading = true;
         GameMain.Begin(desc);
         return true;
