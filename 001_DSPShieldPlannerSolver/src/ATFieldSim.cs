@@ -479,6 +479,7 @@ public readonly struct BlockedZone
 {
     public readonly SVec3 Dir;
     public readonly double RadiusDeg;
+    [System.Text.Json.Serialization.JsonConstructor]
     public BlockedZone(SVec3 dir, double radiusDeg) { Dir = dir; RadiusDeg = radiusDeg; }
 }
 
