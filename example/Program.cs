@@ -13,7 +13,7 @@ using UnityEngine.UI;
 
 var desc = new GameDesc();
 string root = "BepInEx";
-for (int i = 0; i + 1 < args.Length || (i < args.Length && args[i] == "--gas"); i++)
+for (int i = 0; i < args.Length; i++)
 {
     string value = i + 1 < args.Length ? args[i + 1] : "";
     switch (args[i])
