@@ -236,8 +236,6 @@ namespace BepInEx.Configuration
             return new KeyboardShortcut(keys[keys.Length - 1], keys.Take(keys.Length - 1).ToArray());
         }
 
-        public string Serialize() => ToString();
-
         public override string ToString()
         {
             if (MainKey == KeyCode.None)

@@ -17,8 +17,6 @@ public struct VectorLF3
         this.z = z;
     }
 
-    public double magnitude => Math.Sqrt(x * x + y * y + z * z);
-
     public static implicit operator Vector3(VectorLF3 v) => new Vector3((float)v.x, (float)v.y, (float)v.z);
 
     public static implicit operator VectorLF3(Vector3 v) => new VectorLF3(v.x, v.y, v.z);
@@ -44,7 +42,6 @@ public class DataPool<T>
 
 public class PrefabDesc
 {
-    public int modelIndex;
     public Vector2 blueprintBoxSize;
 }
 
@@ -69,7 +66,7 @@ public class ItemProtoSet
             ID = id,
             Name = name,
             ModelIndex = modelIndex,
-            prefabDesc = new PrefabDesc { modelIndex = modelIndex, blueprintBoxSize = new Vector2(boxSize, boxSize) }
+            prefabDesc = new PrefabDesc { blueprintBoxSize = new Vector2(boxSize, boxSize) }
         };
     }
 }

@@ -9,7 +9,6 @@ using UnityEngine.UI;
 public class ManualBehaviour : MonoBehaviour
 {
     public bool active;
-    public bool inited;
 
     public void _Create()
     {
@@ -18,7 +17,7 @@ public class ManualBehaviour : MonoBehaviour
 
     public void _Init(object data)
     {
-        inited = _OnInit();
+        _OnInit();
     }
 
     public void _Open()
