@@ -1,9 +1,11 @@
 // Each job of the plug-in, driven as a player drives it: panel clicks, key presses, frames.
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using DSP.ShieldPlanner.Diagnostics;
+using DSP.ShieldPlanner.GameData;
 using DSP.ShieldPlanner.Placement;
 using DSP.ShieldPlanner.UI;
 using UnityEngine;
@@ -36,6 +38,23 @@ public class JobTests : HostTest
         Assert.True(done.Success, Status);
         Assert.True(ShieldPrebuilds() > 0);
         Assert.Equal(int.Parse(done.Groups[1].Value), ShieldPrebuilds());
+    }
+
+    [Fact]
+    public void Place_CountsFoundationsWhereTheShieldsLand_WhenTheirCellsAreTaken()
+    {
+        // On this world the cells the shields move to hold one more low spot than the planned ones.
+        Start(new GameDesc { seed = 4 });
+        PlanetData planet = GameMain.localPlanet;
+        var dirs = ShieldPlannerRunner.Compute(ShieldPlannerRunner.Snapshot(Plugin.CurrentPlannerOptions())).Dirs;
+        Plugin.TryTrigger(true, false);
+        // The player builds on every planned cell during the solve, so each shield lands on a neighbour.
+        foreach (var d in dirs)
+            Factory.AddEntity(2101, GridSnapper.SnapFromDir(planet, ShieldPlannerRunner.SolverToGame(d)));
+        WaitIdle();
+        int water = Factory.prebuildPool.Take(Factory.prebuildCursor)
+            .Count(p => p.protoId == 3008 && PrebuildPlacer.NeedsFoundation(planet, p.pos));
+        Assert.Contains($"（{water} 处位于水面/低地需补地基）", Status);
     }
 
     [Fact]

@@ -350,11 +350,13 @@ namespace DSP.ShieldPlanner.Placement
 
                 if (place)
                 {
-                    if (PlaceWithFallback(factory, planet, snapped, darkFogMode, darkFogAggroMarginM) > 0)
+                    int pid = PlaceWithFallback(factory, planet, snapped, darkFogMode, darkFogAggroMarginM);
+                    if (pid > 0)
                     {
                         ok++;
-                        // Only successful placements are checked for a missing foundation.
-                        if (PrebuildPlacer.NeedsFoundation(planet, snapped)) waterCount++;
+                        // Only successful placements are checked for a missing foundation, at the
+                        // cell the prebuild actually took, which may be a neighbour of snapped.
+                        if (PrebuildPlacer.NeedsFoundation(planet, factory.prebuildPool[pid].pos)) waterCount++;
                     }
                     else
                     {
