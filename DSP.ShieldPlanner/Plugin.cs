@@ -646,19 +646,19 @@ namespace DSP.ShieldPlanner {
                         OpenPasteBlueprint(planet, dirs, existingSnapshot);
                     }
                 } else {
-                    int added, skippedShare, slopeWater;
+                    int added, failed, waterCount;
                     // The dark fog settings are taken from the snapshot, so a config change made
                     // during the solve does not affect placement of this result.
-                    ShieldPlannerRunner.Finalize(planet, dirs, place, out added, out skippedShare, out slopeWater,
+                    ShieldPlannerRunner.Finalize(planet, dirs, place, out added, out failed, out waterCount,
                         snap != null ? snap.DarkFogMode : PluginConfig.DarkFogMode.Value,
                         snap != null ? snap.DarkFogAggroMarginM : PluginConfig.DarkFogAggroMarginM.Value);
-                    RecordLastSolve(planet, place ? "代拍" : "计划", snap, outcome, place, added, skippedShare, slopeWater);
+                    RecordLastSolve(planet, place ? "代拍" : "计划", snap, outcome, place, added, failed, waterCount);
                     // 求解快照没有建完后的"状态变化覆盖率"（没有对比基线），报告里仅列预测指标
                     string fillText = outcome.FullShield ? $"预测满盾 {outcome.ExactFillRatio * 100:F2}%" : $"预测防降落 {outcome.ExactDefenceRatio * 100:F2}%";
                     if (place) {
-                        string skipInfo = slopeWater > 0 ? $"（{slopeWater} 处位于水面/低地需补地基）" : "";
-                        ShieldPlannerUI.SetStatus($"代拍完成：成功 {added}，失败 {skippedShare}{skipInfo} | {fillText}");
-                        ShieldPlannerUI.ShowBanner($"代拍完成：成功 {added}，失败 {skippedShare}{skipInfo} | {fillText}（充能后点「诊断」核验）", 8f, BannerTag.General);
+                        string waterNote = waterCount > 0 ? $"（{waterCount} 处位于水面/低地需补地基）" : "";
+                        ShieldPlannerUI.SetStatus($"代拍完成：成功 {added}，失败 {failed}{waterNote} | {fillText}");
+                        ShieldPlannerUI.ShowBanner($"代拍完成：成功 {added}，失败 {failed}{waterNote} | {fillText}（充能后点「诊断」核验）", 8f, BannerTag.General);
                     } else {
                         // 报告拆分：已有盾计入候选 → 「基础新增 X + 补漏 Y − 精简 Z」便于核对求解行为
                         string planInfo = outcome.AddedCount > 0 || outcome.PrunedCount > 0

@@ -44,9 +44,9 @@ public static class PrebuildPlacer
         // 黑雾基地与 modelIndex 406 的遗迹：14.25m 内不放
         const float buildingHazardMinDistSq = 203.0625f;   // 14.25²
 
-        EnemyData[] decPool = factory.enemyPool;
+        EnemyData[] enemyPool = factory.enemyPool;
         var bases = factory.enemySystem?.bases;
-        if (bases != null && decPool != null)
+        if (bases != null && enemyPool != null)
         {
             for (int i = 1; i < bases.cursor; i++)
             {
@@ -56,14 +56,14 @@ public static class PrebuildPlacer
                 {
                     continue;
                 }
-                int decId = br.enemyId;
+                int enemyId = br.enemyId;
                 // The enemy id must fall inside the enemy cursor before the pool is indexed.
-                if (decId <= 0 || decId >= factory.enemyCursor)
+                if (enemyId <= 0 || enemyId >= factory.enemyCursor)
                 {
                     continue;
                 }
-                ref readonly EnemyData e = ref decPool[decId];
-                if (e.id != decId)
+                ref readonly EnemyData e = ref enemyPool[enemyId];
+                if (e.id != enemyId)
                 {
                     continue;
                 }
@@ -112,7 +112,7 @@ public static class PrebuildPlacer
         if (darkFogMode == GameData.DarkFogAvoidMode.Buildings ||
             darkFogMode == GameData.DarkFogAvoidMode.AggroRange)
         {
-            if (decPool != null)
+            if (enemyPool != null)
             {
                 PlanetPhysics physics = factory.planet?.physics;
                 // The collider probe radius is never under 2.8 m.
@@ -121,19 +121,19 @@ public static class PrebuildPlacer
                 float idFallbackSq = idFallback * idFallback;
                 for (int i = 1; i < factory.enemyCursor; i++)
                 {
-                    ref readonly EnemyData enemy = ref decPool[i];
+                    ref readonly EnemyData enemy = ref enemyPool[i];
                     if (enemy.id != i || !GameData.FactoryScanner.IsGroundDarkFogBuilding(in enemy))
                     {
                         continue;
                     }
                     if (GameData.FactoryScanner.OverlapsEnemyBuildColliders(physics, enemy.colliderId, gridPos,
-                            probe, out bool collOk))
+                            probe, out bool collidersChecked))
                     {
                         return false;
                     }
                     // When the collider test could not run, the check falls back to centre
                     // distance: at least 3.5 m, or 12.25 squared.
-                    if (!collOk &&
+                    if (!collidersChecked &&
                         (new Vector3((float)enemy.pos.x, (float)enemy.pos.y, (float)enemy.pos.z) - gridPos).sqrMagnitude < idFallbackSq)
                     {
                         return false;
@@ -155,9 +155,9 @@ public static class PrebuildPlacer
                 // The turret's enemy position replaces the muzzle position when that enemy entry
                 // is valid.
                 Vector3 origin = t.muzzleWPos;
-                if (decPool != null && t.enemyId > 0 && t.enemyId < factory.enemyCursor)
+                if (enemyPool != null && t.enemyId > 0 && t.enemyId < factory.enemyCursor)
                 {
-                    ref readonly EnemyData tEnemy = ref decPool[t.enemyId];
+                    ref readonly EnemyData tEnemy = ref enemyPool[t.enemyId];
                     if (tEnemy.id == t.enemyId)
                     {
                         origin = new Vector3((float)tEnemy.pos.x, (float)tEnemy.pos.y, (float)tEnemy.pos.z);

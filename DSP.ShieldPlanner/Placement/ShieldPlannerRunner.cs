@@ -229,14 +229,14 @@ namespace DSP.ShieldPlanner.Placement
                 snap.FullShield ? "20" : "7", 8.0, snap.InitialShields, ct);
 
             // Existing shields are included so the check covers the combined field.
-            var pidForVerify = new List<SVec3>(sol.ChosenDirs);
-            pidForVerify.AddRange(snap.InitialShields);
-            SphereCoverSolver.Verify(pidForVerify.ToArray(), snap.Alpha, 41000, ct);
+            var baseForVerify = new List<SVec3>(sol.ChosenDirs);
+            baseForVerify.AddRange(snap.InitialShields);
+            SphereCoverSolver.Verify(baseForVerify.ToArray(), snap.Alpha, 41000, ct);
             ct.ThrowIfCancellationRequested();
 
             // ---- 游戏 Shader 模型精修 ----
             // 判定点：游戏网格顶点（转回游戏坐标）；无游戏网格时退到 FibSphere(2617)。
-            var tetraVerts = snap.MeshVerts.Length > 0
+            var meshGameVerts = snap.MeshVerts.Length > 0
                 ? new SVec3[snap.MeshVerts.Length]
                 : SphereMath.FibSphere(2617);
             // MeshVerts were stored in solver frame, so they are turned back into game frame for
@@ -244,26 +244,26 @@ namespace DSP.ShieldPlanner.Placement
             if (snap.MeshVerts.Length > 0)
             {
                 for (int i = 0; i < snap.MeshVerts.Length; i++)
-                    tetraVerts[i] = SolverToGameSv(snap.MeshVerts[i]);
+                    meshGameVerts[i] = SolverToGameSv(snap.MeshVerts[i]);
             }
-            var skeletonInitial = new SVec3[snap.InitialShields.Length];
-            for (int i = 0; i < snap.InitialShields.Length; i++) skeletonInitial[i] = SolverToGameSv(snap.InitialShields[i]);
+            var initialGameDirs = new SVec3[snap.InitialShields.Length];
+            for (int i = 0; i < snap.InitialShields.Length; i++) initialGameDirs[i] = SolverToGameSv(snap.InitialShields[i]);
             // The solver's candidates, converted to game frame for refinement.
-            var exBlocked = new SVec3[cands.Length];
-            for (int i = 0; i < cands.Length; i++) exBlocked[i] = SolverToGameSv(cands[i]);
-            var solverDirsOut = new List<SVec3>(sol.ChosenDirs.Count);
+            var candGameDirs = new SVec3[cands.Length];
+            for (int i = 0; i < cands.Length; i++) candGameDirs[i] = SolverToGameSv(cands[i]);
+            var chosenGameDirs = new List<SVec3>(sol.ChosenDirs.Count);
             foreach (var d in sol.ChosenDirs)
-                solverDirsOut.Add(SolverToGameSv(d));
+                chosenGameDirs.Add(SolverToGameSv(d));
 
             // Baseline of existing plus chosen shields, used only for the comparison log.
             var report = ATFieldSim.Evaluate(
-                ConcatGameDirs(skeletonInitial, solverDirsOut),
-                tetraVerts, snap.PlanetRadius, snap.FieldK, ct);
-            var refo = ATFieldSim.RefineAndPrune(
-                solverDirsOut,
-                skeletonInitial,
-                exBlocked,
-                tetraVerts,
+                ConcatGameDirs(initialGameDirs, chosenGameDirs),
+                meshGameVerts, snap.PlanetRadius, snap.FieldK, ct);
+            var refined = ATFieldSim.RefineAndPrune(
+                chosenGameDirs,
+                initialGameDirs,
+                candGameDirs,
+                meshGameVerts,
                 snap.FullShield,
                 snap.PlanetRadius,
                 snap.FieldK,
@@ -271,26 +271,26 @@ namespace DSP.ShieldPlanner.Placement
                 ct);
             // RefineAndPrune returns game-frame directions. They are turned back into solver frame
             // because Verify, PlanOutcome.Dirs and Finalize all expect solver coordinates.
-            var refinedDirsOut = new List<SVec3>(refo.Dirs.Count);
-            foreach (var d in refo.Dirs)
+            var refinedDirsOut = new List<SVec3>(refined.Dirs.Count);
+            foreach (var d in refined.Dirs)
                 refinedDirsOut.Add(GameToSolverSv(d));
             var allForVerify = new List<SVec3>(refinedDirsOut);
             allForVerify.AddRange(snap.InitialShields);
             var verifyCov = SphereCoverSolver.Verify(allForVerify.ToArray(), snap.Alpha, 41000, ct);
 
-            var finalReport = refo.FinalReport;
+            var finalReport = refined.FinalReport;
 
             Plugin.Log.LogInfo($"[ShieldPlanner] 方案对比：基础 {sol.ChosenDirs.Count} 盾"
                 + $"（Shader 满盾 {report.FillRatio * 100:F2}% / 防降落 {report.DefenceRatio * 100:F2}%）→ "
-                + $"Shader 精修（+{refo.AddedCount} 补洞 / -{refo.PrunedCount} 剪枝）"
+                + $"Shader 精修（+{refined.AddedCount} 补洞 / -{refined.PrunedCount} 剪枝）"
                 + $"{refinedDirsOut.Count} 盾（满盾 {finalReport.FillRatio * 100:F2}% / 防降落 {finalReport.DefenceRatio * 100:F2}%，数学复验 {verifyCov * 100:F4}%）");
             // Only the ratio of the active mode is checked. Anything below 99.99% is reported as a
             // gap.
             if (snap.FullShield && finalReport.FillRatio < 0.9999 && finalReport.WorstFillIdx >= 0)
             {
-                // WorstFillIdx indexes tetraVerts, which are in game frame, so +Y is the pole. Y
+                // WorstFillIdx indexes meshGameVerts, which are in game frame, so +Y is the pole. Y
                 // is clamped so rounding past ±1 cannot make Asin return NaN.
-                var w = tetraVerts[finalReport.WorstFillIdx];
+                var w = meshGameVerts[finalReport.WorstFillIdx];
                 double lat = Math.Asin(Math.Max(-1.0, Math.Min(1.0, w.Y))) * 180.0 / Math.PI;
                 // Longitude 0° lies at -Z and 90° at +X. For example, w = (1, 0, 0) gives 90°.
                 // Negative results are shifted into [0, 360).
@@ -300,17 +300,17 @@ namespace DSP.ShieldPlanner.Placement
             }
             else if (!snap.FullShield && finalReport.DefenceRatio < 0.9999 && finalReport.WorstDefIdx >= 0)
             {
-                var w = tetraVerts[finalReport.WorstDefIdx];
+                var w = meshGameVerts[finalReport.WorstDefIdx];
                 double lat = Math.Asin(Math.Max(-1.0, Math.Min(1.0, w.Y))) * 180.0 / Math.PI;
                 double lon = Math.Atan2(w.X, -w.Z) * 180.0 / Math.PI; if (lon < 0) lon += 360.0;
                 Plugin.Log.LogWarning($"[ShieldPlanner] 注意：精确 Shader 防降落覆盖为 {finalReport.DefenceRatio * 100:F2}%（最大缺口在 ({lat:F1}°, {lon:F1}°)）");
             }
             // 游戏单球护盾上限 80，超限时提示。
-            int totalShieldsBeforeImport = snap.InitialShields.Length + refinedDirsOut.Count;
+            int totalShields = snap.InitialShields.Length + refinedDirsOut.Count;
             // This is only a warning; the returned plan is not trimmed.
-            if (totalShieldsBeforeImport > 80)
+            if (totalShields > 80)
             {
-                Plugin.Log.LogWarning($"[ShieldPlanner] 注意：已有 {snap.InitialShields.Length} + 新增 {refinedDirsOut.Count} = {totalShieldsBeforeImport} 个护盾，"
+                Plugin.Log.LogWarning($"[ShieldPlanner] 注意：已有 {snap.InitialShields.Length} + 新增 {refinedDirsOut.Count} = {totalShields} 个护盾，"
                     + $"超过游戏单球上限 80（generatorMatrix[80]）——超出部分无法生效，建议增大 α 或清理多余护盾后重算");
             }
 
@@ -318,7 +318,7 @@ namespace DSP.ShieldPlanner.Placement
             return new PlanOutcome { Dirs = refinedDirsOut, FullShield = snap.FullShield,
                 ExistingCount = snap.InitialShields.Length,
                 CandidateCount = cands.Length, PlanACount = sol.ChosenDirs.Count,
-                AddedCount = refo.AddedCount, PrunedCount = refo.PrunedCount,
+                AddedCount = refined.AddedCount, PrunedCount = refined.PrunedCount,
                 VerifyCoverage = verifyCov,
                 ExactFillRatio = finalReport.FillRatio,
                 ExactDefenceRatio = finalReport.DefenceRatio,

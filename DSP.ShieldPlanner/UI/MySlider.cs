@@ -85,10 +85,10 @@ namespace DSP.ShieldPlanner.UI
             var handleText = slider.slider.handleRect?.Find("Text");
             if (handleText != null)
             {
-                var tmpt = handleText.GetComponent<Text>();
-                if (tmpt != null)
+                var handleLabel = handleText.GetComponent<Text>();
+                if (handleLabel != null)
                 {
-                    tmpt.text = "";
+                    handleLabel.text = "";
                 }
                 handleText.gameObject.SetActive(false);
             }
