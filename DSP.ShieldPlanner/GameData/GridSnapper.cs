@@ -19,8 +19,8 @@ namespace DSP.ShieldPlanner.GameData
         public static (double lat, double lon) ToLatLon(Vector3 pos)
         {
             // The clamp guards against rounding just past ±1. A zero vector gives NaN.
-            double lat = Mathf.Asin(Mathf.Clamp(pos.y / pos.magnitude, -1f, 1f)) * 57.29578f;
-            double lon = Mathf.Atan2(pos.x, -pos.z) * 57.29578f;
+            double lat = Mathf.Asin(Mathf.Clamp(pos.y / pos.magnitude, -1f, 1f)) * Mathf.Rad2Deg;
+            double lon = Mathf.Atan2(pos.x, -pos.z) * Mathf.Rad2Deg;
             // Longitude is shifted to 0..360. For example, (1,0,0) gives 90 and (0,0,-1) gives 0.
             if (lon < 0) lon += 360;
             return (lat, lon);

@@ -20,7 +20,7 @@ public static class BlueprintBuilder
         bp.shortDesc = $"护盾×{dirs.Count} (DSP ShieldPlanner)";
         bp.author = "DSP ShieldPlanner";
         bp.desc = "自动生成：全球护盾放置（DSP ShieldPlanner）";
-        bp.icon0 = 3008;
+        bp.icon0 = ShieldPlannerRunner.ShieldProtoId;
         bp.layout = EIconLayout.Layout_10;
         bp.cursorOffset_x = 478;
         bp.cursorOffset_y = 80;
@@ -42,7 +42,7 @@ public static class BlueprintBuilder
         };
 
         // The model index is looked up once and shared by every building.
-        short model = ShieldModels.GetModelIndex(planet.factory, 3008);
+        short model = ShieldModels.GetModelIndex(planet.factory, ShieldPlannerRunner.ShieldProtoId);
         int bi = 0;
         int existingCount = existingDirs?.Count ?? 0;
         // Sized exactly for both passes. bi runs from 0 to existingCount + dirs.Count - 1.
@@ -104,7 +104,7 @@ public static class BlueprintBuilder
                 localOffset_x = (float)u, localOffset_y = (float)vv, localOffset_z = 0f,
                 localOffset_x2 = 0, localOffset_y2 = 0, localOffset_z2 = 0f,
                 pitch = 0f, yaw = a >= 5 ? 180f : 0f, tilt = 0f,
-                itemId = 3008, modelIndex = model,
+                itemId = ShieldPlannerRunner.ShieldProtoId, modelIndex = model,
             };
             bi++;
         }

@@ -42,7 +42,7 @@ public static class PrebuildPlacer
         // The aggro margin is held to 0–40 m.
         float margin = Mathf.Clamp(darkFogAggroMarginM, 0f, 40f);
         // 黑雾基地与 modelIndex 406 的遗迹：14.25m 内不放
-        const float buildingHazardMinDistSq = 203.0625f;   // 14.25²
+        const float buildingHazardMinDistSq = GameData.FactoryScanner.DarkFogCoreClearanceM * GameData.FactoryScanner.DarkFogCoreClearanceM;
 
         EnemyData[] enemyPool = factory.enemyPool;
         var bases = factory.enemySystem?.bases;
@@ -116,8 +116,8 @@ public static class PrebuildPlacer
             {
                 PlanetPhysics physics = factory.planet?.physics;
                 // The collider probe radius is never under 2.8 m.
-                float probe = Mathf.Max(minDist, 2.8f);
-                float idFallback = Mathf.Max(minDist, 3.5f);
+                float probe = Mathf.Max(minDist, GameData.FactoryScanner.ShieldHalfRadiusM);
+                float idFallback = Mathf.Max(minDist, GameData.FactoryScanner.DarkFogBuildingClearanceM);
                 float idFallbackSq = idFallback * idFallback;
                 for (int i = 1; i < factory.enemyCursor; i++)
                 {
@@ -205,7 +205,7 @@ public static class PrebuildPlacer
     public static int PlaceShield(PlanetFactory factory, Vector3 gridPos)
     {
         // Returns -1 when the shield prototype is missing; otherwise returns the new prebuild id.
-        ItemProto shieldProto = LDB.items.Select(3008);
+        ItemProto shieldProto = LDB.items.Select(ShieldPlannerRunner.ShieldProtoId);
         if (shieldProto == null || shieldProto.prefabDesc == null)
         {
             Plugin.Log.LogWarning("[ShieldPlanner] 未找到护盾原型 3008");
@@ -214,8 +214,8 @@ public static class PrebuildPlacer
         Vector3 normal = gridPos.normalized;
         PrebuildData pb = new PrebuildData
         {
-            protoId = 3008,
-            modelIndex = ShieldModels.GetModelIndex(factory, 3008),
+            protoId = ShieldPlannerRunner.ShieldProtoId,
+            modelIndex = ShieldModels.GetModelIndex(factory, ShieldPlannerRunner.ShieldProtoId),
             pos = gridPos,
             pos2 = VectorLF3.zero,
             rot = Quaternion.FromToRotation(Vector3.up, normal),

@@ -278,12 +278,12 @@ namespace DSP.ShieldPlanner.UI
             _planBtn = UIUtil.AddButton(PadX, 520f, 180f, rt, "计划", 17, () => Plugin.TryTrigger(false, false), 34f, "仅计算计划", "只计算推荐护盾数量与坐标并写入日志，不在星球放置任何建筑。");
             _placeBtn = UIUtil.AddButton(220f, 520f, 180f, rt, "代拍", 17, () => Plugin.TryTrigger(true, false), 34f, "计算并代拍（推荐补洞）", "按绝对坐标将护盾加入无人机预建造队列，已有护盾会自动避让计入。");
             _blueprintBtn = UIUtil.AddButton(412f, 520f, 180f, rt, "蓝图", 17, () => Plugin.TryTrigger(false, true), 34f, "生成全球粘贴蓝图（仅全新铺设）", "打开游戏蓝图粘贴预览：请将光标放在赤道附近并保持 0° 旋转（勿按 R）。");
-            _diagBtn = UIUtil.AddButton(PadX, ContentWidth, 80f, rt, "诊断", 14, () => Plugin.RunDiagnostic(), 28f, "轻量实测诊断", "仅读取当前星球官方覆盖率、充能阶段与塔数摘要并显示在状态栏/日志；不修改剪贴板，不写入文件。");
+            _diagBtn = UIUtil.AddButton(PadX, 564f, 80f, rt, "诊断", 14, () => Plugin.RunDiagnostic(), 28f, "轻量实测诊断", "仅读取当前星球官方覆盖率、充能阶段与塔数摘要并显示在状态栏/日志；不修改剪贴板，不写入文件。");
 
             _debugCb = MyCheckBox.CreateCheckBox(120f, 565f, rt, "调试记录", 14);
 
-            _copySummaryBtn = UIUtil.AddButton(224f, ContentWidth, 176f, rt, "复制摘要 ~2KB", 13, () => Plugin.RunCopyDiagnosticSummary(), PadX, "复制紧凑排障摘要（会覆盖剪贴板）", "注意：点击后会直接覆盖系统剪贴板！生成约 1.5~3 KB 的紧凑 Markdown 报告，可直接 Ctrl+V 贴入 GitHub Issue；不写入磁盘文件。需先勾选「调试记录」。");
-            _exportBundleBtn = UIUtil.AddButton(412f, ContentWidth, 180f, rt, "导出完整包 ~20KB", 13, () => Plugin.RunExportFullDiagnosticBundle(), PadX, "导出完整复现包 (.zip，不改剪贴板)", "仅写入磁盘，不修改系统剪贴板。将 report.md 与压缩禁点快照 snapshot.json.gz 打包为单个 .zip，可直接拖拽上传 Issue 或供离线复跑。需先勾选「调试记录」。");
+            _copySummaryBtn = UIUtil.AddButton(224f, 564f, 176f, rt, "复制摘要 ~2KB", 13, () => Plugin.RunCopyDiagnosticSummary(), 28f, "复制紧凑排障摘要（会覆盖剪贴板）", "注意：点击后会直接覆盖系统剪贴板！生成约 1.5~3 KB 的紧凑 Markdown 报告，可直接 Ctrl+V 贴入 GitHub Issue；不写入磁盘文件。需先勾选「调试记录」。");
+            _exportBundleBtn = UIUtil.AddButton(412f, 564f, 180f, rt, "导出完整包 ~20KB", 13, () => Plugin.RunExportFullDiagnosticBundle(), 28f, "导出完整复现包 (.zip，不改剪贴板)", "仅写入磁盘，不修改系统剪贴板。将 report.md 与压缩禁点快照 snapshot.json.gz 打包为单个 .zip，可直接拖拽上传 Issue 或供离线复跑。需先勾选「调试记录」。");
 
             var hint = UIUtil.AddText(PadX, 602f, rt, "补洞请用「代拍」（蓝图仅适合空星赤道 0° 旋转）。悬停按钮可看详细提示；勾选「调试记录」可在求解时采集轨迹并解锁摘要/完整包导出。", 13, ContentWidth, 44f, TextAnchor.UpperLeft);
             hint.color = new Color(0.7f, 0.72f, 0.76f, 0.75f);
