@@ -176,7 +176,7 @@ namespace DSP.ShieldPlanner.Solver
             float kk = k > 0.01f ? k : 2.1f;
 
             SVec3[] gens = ToGenPositions(unitGameDirs, genRadius);
-            long maxSum = (long)meshGameVerts.Length * 1000L;
+            long maxSum = meshGameVerts.Length * 1000L;
             report.MaxSum = maxSum;
 
             // With no towers, every vertex is deficient and the worst is index 0 at 0. The sums
@@ -363,7 +363,6 @@ namespace DSP.ShieldPlanner.Solver
             // above the pre-prune baseline. Only repeat if we made progress!
             bool changed = true;
             int prunedCount = 0;
-            SimReport report;
 
             SimReport curRep = Evaluate(BuildChosenList(chosen, -1, initialGameDirs), meshGameVerts, planetRadius, kk, ct);
             long curFillSum = curRep.FillSum;
@@ -395,12 +394,10 @@ namespace DSP.ShieldPlanner.Solver
                 }
             }
 
-            report = Evaluate(BuildChosenList(chosen, -1, initialGameDirs), meshGameVerts, planetRadius, kk, ct);
-
             return new RefineResult
             {
                 Dirs = chosen,
-                FinalReport = report,
+                FinalReport = Evaluate(BuildChosenList(chosen, -1, initialGameDirs), meshGameVerts, planetRadius, kk, ct),
                 AddedCount = addedCount,
                 PrunedCount = prunedCount
             };

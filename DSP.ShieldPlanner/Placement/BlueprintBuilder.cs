@@ -133,7 +133,7 @@ internal static class SvDirExt
     public static double LatitudeDeg(this SVec3 v)
     {
         // Z is the polar axis. The clamp keeps float rounding from pushing the ratio past ±1.
-        return System.Math.Asin(Mathf.Clamp((float)(v.Z / v.Length()), -1f, 1f)) * Mathf.Rad2Deg;
+        return System.Math.Asin(Mathf.Clamp(v.Z / v.Length(), -1f, 1f)) * Mathf.Rad2Deg;
     }
 
     public static double LongitudeDeg(this SVec3 v)

@@ -28,7 +28,7 @@ public static class PrebuildPlacer
         for (int j = 1; j < factory.prebuildCursor; j++)
         {
             var b = prebuildPool[j];
-            if (b.protoId > 0 && ((Vector3)b.pos - gridPos).sqrMagnitude < minDistSq)
+            if (b.protoId > 0 && (b.pos - gridPos).sqrMagnitude < minDistSq)
             {
                 return false;
             }

@@ -41,7 +41,7 @@ namespace DSP.ShieldPlanner.Placement
             double inflateV = Math.Max(0.5, Math.Min(10.0, opt.VeinInflateDeg));
             double gridDeg = Math.Max(0.5, Math.Min(2.0, opt.GridDeg));
             // The margin is clamped to [0, 40] m; for example, 55 becomes 40.
-            double darkFogMargin = Math.Max(0.0, Math.Min(40.0, (double)opt.DarkFogAggroMarginM));
+            double darkFogMargin = Math.Max(0.0, Math.Min(40.0, opt.DarkFogAggroMarginM));
 
             // 全程只回读本星数据并写独立快照——不向游戏加任何东西。
             var buildings = FactoryScanner.ScanBuildings(factory, 1, new HashSet<int> { ShieldProtoId });

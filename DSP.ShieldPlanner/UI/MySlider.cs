@@ -128,8 +128,7 @@ namespace DSP.ShieldPlanner.UI
             {
                 // Out-of-range input is clamped, not rejected. For example, 6 on a 0.5 to 5 slider
                 // becomes 5.
-                var v = Mathf.Clamp(value, slider.minValue, slider.maxValue);
-                slider.value = v;
+                slider.value = Mathf.Clamp(value, slider.minValue, slider.maxValue);
                 UpdateLabel();
             }
         }
